@@ -159,6 +159,10 @@ public sealed class FortuneReading
     public List<MonthlyFortune> Monthly { get; init; } = [];
 }
 
+public sealed record FortuneSection(string Title, string Body);
+
+public sealed record LuckyInfo(string Color, string Number);
+
 public sealed record MonthlyFortune(
     int Month,
     string Title,

@@ -9,6 +9,8 @@ public enum AnalyticsIdentityFailure
     VerificationFailed,
 }
 
+public sealed record AnalyticsIdentity(string ClientId);
+
 public interface IAnalyticsIdentityStore
 {
     AnalyticsIdentity GetOrCreate(
